@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -50,6 +51,29 @@ namespace Blackout.Tests
         public void Parse_RefusesAnUnknownFormatOrAPathOutsideTheInstallFolder(string text)
         {
             Assert.Throws<InvalidDataException>(() => Manifest.Parse(text));
+        }
+    }
+
+    public class SigningTests
+    {
+        // A P-256 key and signature made with Python's cryptography package: the CNG ECC public
+        // blob and r followed by s.
+        const string PublicKey = "RUNTMSAAAAAtLUpoxHPMs+LdpaPAg7gNOeFXmizoDJWH9FEfdQM09zYJlKDC2tKIvAflnxZZwiCz/od+GMKTUBO+Nr7mYckx";
+        const string Signature = "FGkcg5rQ2EYlaYjKaRT4Tr8l7DGewv01hUgQ71rtM/evtP0twg9wypx3qDnS6ojBpPToIPBJFq6Eqgzfwscoyg==";
+        const string Text = "blackout-manifest 1\nversion 1.4.2\nfile ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad 3 - Blackout/abc.txt\n";
+
+        [Fact]
+        public void Verify_AcceptsTheSignedText_AndRefusesAChangedTextOrSignature()
+        {
+            var data = Encoding.UTF8.GetBytes(Text);
+            var signature = Convert.FromBase64String(Signature);
+            Assert.True(Signing.Verify(data, signature, PublicKey));
+
+            data[25] ^= 1;
+            Assert.False(Signing.Verify(data, signature, PublicKey));
+            data[25] ^= 1;
+            signature[40] ^= 1;
+            Assert.False(Signing.Verify(data, signature, PublicKey));
         }
     }
 }
