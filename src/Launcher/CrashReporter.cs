@@ -282,8 +282,10 @@ namespace Blackout.Launcher
             {
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
                 // This is a PUT to the zip's own file name, so the server sees the timestamp,
-                // version and random suffix.
-                var response = await http.PutAsync("https://crash-reports.example:34532/reports/" + Path.GetFileName(zipPath), content);
+                // version and random suffix. CRASH_REPORT_URL, when set, replaces the base address.
+                // ConfigureAwait(false) resumes off the UI thread, which is blocked waiting for it.
+                var response = await http.PutAsync((Environment.GetEnvironmentVariable("CRASH_REPORT_URL")
+                    ?? "https://crash-reports.example:34532/reports/") + Path.GetFileName(zipPath), content).ConfigureAwait(false);
                 return response.IsSuccessStatusCode
                     ? "Report sent. Thank you - the developers will look into it."
                     : "The server didn't accept the report (" + (int)response.StatusCode + "). Please tell the developers.";
