@@ -2,7 +2,6 @@
 // It holds only what Signing.Verify calls and is compiled into Launcher.exe only where the OS is
 // not Windows. It reads a CNG ECC public blob and verifies ECDSA signatures over SHA-256 with
 // BouncyCastle's curve arithmetic.
-using System;
 using Org.BouncyCastle.Asn1.Nist;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
