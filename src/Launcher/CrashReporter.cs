@@ -69,16 +69,13 @@ namespace Blackout.Launcher
                 // Nothing is built or sent unless the player presses the send button.
                 if (dialog.ShowDialog() != DialogResult.OK) return;
                 dialog.SetSending();
-                string message;
+                string message, zip = null;
                 try
                 {
-                    var zip = BuildZip(crashFolder, version, exitCode, dialog.Comment);
+                    zip = BuildZip(crashFolder, version, exitCode, dialog.Comment);
                     // Upload is awaited synchronously on the UI thread. SetSending refreshes the
                     // form first, so its disabled state shows while this blocks.
                     message = Upload(zip).GetAwaiter().GetResult();
-                    // The zip is deleted only after the upload returns. If BuildZip or Upload
-                    // throws, the temp file is left behind.
-                    try { File.Delete(zip); } catch { }
                 }
                 catch (Exception e)
                 {
@@ -86,6 +83,8 @@ namespace Blackout.Launcher
                     // going after a failed send.
                     message = "Could not send the report: " + e.Message;
                 }
+                // The zip is deleted whether or not the upload succeeded.
+                finally { if (zip != null) try { File.Delete(zip); } catch { } }
                 MessageBox.Show(message, "PROJECT BLACKOUT", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         }
