@@ -79,7 +79,7 @@ namespace Blackout.Updates
                     entry.Path = parts[4];
                     // Any path containing "..", or any rooted path, rejects the whole manifest, so
                     // entries can only name places under the install folder.
-                    if (entry.Path.Contains("..") || System.IO.Path.IsPathRooted(entry.Path))
+                    if (entry.Path.Contains("..") || Path.IsPathRooted(entry.Path))
                         throw new InvalidDataException("Unsafe path in manifest: " + entry.Path);
                     m.Files.Add(entry);
                 }
@@ -95,11 +95,9 @@ namespace Blackout.Updates
         {
             // The key is a base64 CNG ECC public blob. Verification runs over the exact bytes, so
             // the manifest text must be checked before any newline changes.
-            using (var key = System.Security.Cryptography.CngKey.Import(
-                Convert.FromBase64String(publicKeyBase64),
-                System.Security.Cryptography.CngKeyBlobFormat.EccPublicBlob))
-            using (var ecdsa = new System.Security.Cryptography.ECDsaCng(key))
-                return ecdsa.VerifyData(data, signature, System.Security.Cryptography.HashAlgorithmName.SHA256);
+            using (var key = CngKey.Import(Convert.FromBase64String(publicKeyBase64), CngKeyBlobFormat.EccPublicBlob))
+            using (var ecdsa = new ECDsaCng(key))
+                return ecdsa.VerifyData(data, signature, HashAlgorithmName.SHA256);
         }
     }
 }
