@@ -107,7 +107,7 @@ namespace Blackout.Launcher
                     writer.WriteLine("Build: " + version);
                     writer.WriteLine("Exit code: " + exitCode);
                     writer.WriteLine("Crash folder: " + (crashFolder == null ? "(none - game closed unexpectedly)" : Path.GetFileName(crashFolder)));
-                    writer.WriteLine("Windows: " + (Environment.OSVersion?.ToString()));
+                    writer.WriteLine("Windows: " + Environment.OSVersion);
                     writer.WriteLine("Sent (UTC): " + DateTime.UtcNow.ToString("u"));
                     writer.WriteLine();
                     writer.WriteLine("Player's note:");
